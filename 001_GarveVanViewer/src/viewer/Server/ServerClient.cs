@@ -48,7 +48,7 @@ public sealed partial class ServerClient : IDisposable
 
     /// <summary>Connects to the central server and authenticates the user.</summary>
     public static async Task<ServerClient> LoginAsync(string host, int port,
-        string pinnedFingerprint, string username, string password, CancellationToken ct)
+        string? pinnedFingerprint, string username, string password, CancellationToken ct)
     {
         var (client, ssl) = await Tls.ConnectToServerAsync(host, port, pinnedFingerprint, ct);
         try
@@ -147,7 +147,7 @@ public sealed partial class ServerClient : IDisposable
             var channel = new ControlChannel(ssl);
             // The viewer is the non-preferred side: it waits for the host.
             await channel.SendAsync(
-                new JoinSession(connect.Token, Prefer: false), ct);
+                new JoinSession(connect.Token, IsHost: false), ct);
             var joined = await channel.ReceiveAsync<JoinSessionResult>(
                 TimeSpan.FromSeconds(40), ct);
             if (!joined.Ok)
