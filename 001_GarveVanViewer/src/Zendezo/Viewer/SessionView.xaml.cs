@@ -212,6 +212,18 @@ public partial class SessionView : UserControl
         RegionDrawn?.Invoke(new Rect(r.X / w, r.Y / h, r.Width / w, r.Height / h));
     }
 
+    /// <summary>Sol/sağ/orta tuşlar uzağa gider; diğerleri (XButton1/2) gönderilmez.</summary>
+    private static bool TryMapButton(MouseButton button, out RemoteMouseButton remote)
+    {
+        switch (button)
+        {
+            case MouseButton.Left: remote = RemoteMouseButton.Left; return true;
+            case MouseButton.Right: remote = RemoteMouseButton.Right; return true;
+            case MouseButton.Middle: remote = RemoteMouseButton.Middle; return true;
+            default: remote = default; return false;
+        }
+    }
+
     private (ushort X, ushort Y) GetRemotePosition(MouseEventArgs e)
     {
         var p = e.GetPosition(RemoteScreenImage);
@@ -228,7 +240,7 @@ public partial class SessionView : UserControl
 
         _lastMouseX = x;
         _lastMouseY = y;
-        _controller!.SendInput(MessageType.InputMouseMove, InputMessages.MouseMove(x, y));
+        _controller!.SendInput(MessageType.MouseMove, InputMessages.MouseMove(x, y));
     }
 
     private void RemoteScreenImage_MouseDown(object sender, MouseButtonEventArgs e)
@@ -238,7 +250,7 @@ public partial class SessionView : UserControl
 
         RemoteScreenImage.CaptureMouse();
         var (x, y) = GetRemotePosition(e);
-        _controller!.SendInput(MessageType.InputMouseButton, InputMessages.MouseButton(x, y, button, true));
+        _controller!.SendInput(MessageType.MouseButton, InputMessages.MouseButton(x, y, button, true));
         e.Handled = true;
     }
 
@@ -252,14 +264,14 @@ public partial class SessionView : UserControl
         if (!CanSend || !TryMapButton(e.ChangedButton, out var button)) return;
 
         var (x, y) = GetRemotePosition(e);
-        _controller!.SendInput(MessageType.InputMouseButton, InputMessages.MouseButton(x, y, button, false));
+        _controller!.SendInput(MessageType.MouseButton, InputMessages.MouseButton(x, y, button, false));
         e.Handled = true;
     }
 
     private void RemoteScreenImage_MouseWheel(object sender, MouseWheelEventArgs e)
     {
         if (!CanSend) return;
-        _controller!.SendInput(MessageType.InputMouseWheel, InputMessages.MouseWheel((short)e.Delta));
+        _controller!.SendInput(MessageType.MouseWheel, InputMessages.MouseWheel((short)e.Delta));
         e.Handled = true;
     }
 
@@ -319,7 +331,7 @@ public partial class SessionView : UserControl
         if (isDown) _pressedKeys.Add(virtualKey);
         else _pressedKeys.Remove(virtualKey);
 
-        _controller!.SendInput(MessageType.InputKey, InputMessages.Key(virtualKey, isDown));
+        _controller!.SendInput(MessageType.Key, InputMessages.Key(virtualKey, isDown));
         e.Handled = true;
     }
 
@@ -334,7 +346,7 @@ public partial class SessionView : UserControl
         if (_controller is not null)
         {
             foreach (var virtualKey in _pressedKeys)
-                _controller.SendInput(MessageType.InputKey, InputMessages.Key(virtualKey, false));
+                _controller.SendInput(MessageType.Key, InputMessages.Key(virtualKey, false));
         }
         _pressedKeys.Clear();
     }
