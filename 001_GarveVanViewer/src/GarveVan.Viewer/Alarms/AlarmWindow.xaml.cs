@@ -31,7 +31,7 @@ public partial class AlarmWindow : Window
 
     private void MuteBox_Click(object sender, RoutedEventArgs e)
     {
-        // Çalan siren susar (Stop, ses açıkken çağrılmalı); ses yeniden açılınca onaylanmamış
+        // Çalan siren susar; ses yeniden açılınca onaylanmamış
         // alarm sürüyorsa siren yeniden çalar, kapalıyken de "çalıyor" sayılır.
         Siren.Stop();
         Siren.Muted = MuteBox.IsChecked == true;

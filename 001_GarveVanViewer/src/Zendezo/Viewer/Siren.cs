@@ -44,8 +44,8 @@ public static class Siren
     public static void Stop()
     {
         if (!_playing) return;
-        if (!Muted)
-            PlaySound(nint.Zero, nint.Zero, 0);
+        // Ses, çalarken kapatılmış olabilir: döngü her durumda durdurulur.
+        PlaySound(nint.Zero, nint.Zero, 0);
         _playing = false;
     }
 
