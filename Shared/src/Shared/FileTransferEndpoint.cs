@@ -17,7 +17,6 @@ public sealed class FileTransferEndpoint
 {
     public const int ChunkSize = 128 * 1024;
     private const long AckEveryBytes = 1024 * 1024;
-    private const uint FileCap = 1, PasteCap = 2;
 
     private readonly MessageConnection _connection;
     private readonly bool _isHost;
@@ -61,7 +60,7 @@ public sealed class FileTransferEndpoint
     // ───────────────── capabilities ─────────────────
 
     public Task AnnounceAsync(CancellationToken ct) =>
-        _connection.SendAsync(MessageType.Capabilities, U32(FileCap | PasteCap), ct);
+        _connection.SendAsync(MessageType.Capabilities, U32(FileCapabilities.All), ct);
 
     /// <summary>
     /// Dosyaları PANO GİBİ yapıştırır: sırayla dosyaları karşıya gönderir, sonunda
@@ -239,10 +238,10 @@ public sealed class FileTransferEndpoint
                 {
                     var firstTime = !PeerSupportsFiles;
                     var caps = body.Length >= 4 ? BinaryPrimitives.ReadUInt32LittleEndian(body) : 0;
-                    PeerSupportsFiles = (caps & FileCap) != 0;
-                    PeerSupportsPaste = (caps & PasteCap) != 0;
+                    PeerSupportsFiles = (caps & FileCapabilities.FileTransfer) != 0;
+                    PeerSupportsPaste = (caps & FileCapabilities.ClipboardPaste) != 0;
                     if (_isHost && firstTime)
-                        _ = SafeSend(MessageType.Capabilities, U32(FileCap | PasteCap));
+                        _ = SafeSend(MessageType.Capabilities, U32(FileCapabilities.All));
                     if (PeerSupportsFiles) PeerCapabilitiesReceived?.Invoke();
                     return true;
                 }
