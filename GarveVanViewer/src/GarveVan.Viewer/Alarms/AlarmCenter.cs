@@ -161,7 +161,7 @@ public static class AlarmCenter
 
     private static void OnAlarmReceived(AlarmStatus status)
     {
-        Application.Current?.Dispatcher.BeginInvoke((Action)(() => Apply(status, notify: true)));
+        Application.Current?.Dispatcher.BeginInvoke(() => Apply(status, notify: true));
     }
 
     private static void Apply(AlarmStatus status, bool notify)
@@ -170,7 +170,7 @@ public static class AlarmCenter
         _items.TryGetValue(key, out var existing);
         var unacknowledgedAlarm = existing is not null && existing.IsAlarm && !existing.Acknowledged;
 
-        if (status.State != "alarm" & unacknowledgedAlarm)
+        if (status.State != "alarm" && unacknowledgedAlarm)
         {
             // Onaylanmamış alarm düzeldi: onay beklemek için listede kalır.
             existing!.ClearedUtc ??= DateTime.UtcNow;
