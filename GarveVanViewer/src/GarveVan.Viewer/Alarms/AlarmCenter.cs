@@ -105,7 +105,7 @@ public static class AlarmCenter
         {
             _items[ServerKey] = new AlarmItem
             {
-                Status = new AlarmStatus("", "Şirket sunucusu", "", "Alarm bildirimleri şu an alınamıyor", "offline", DateTime.UtcNow),
+                Status = new AlarmStatus("", "Şirket sunucusu", "", "Alarm bildirimleri şu an alınamıyor", AlarmStates.Offline, DateTime.UtcNow),
             };
         }
 
@@ -170,7 +170,7 @@ public static class AlarmCenter
         _items.TryGetValue(key, out var existing);
         var unacknowledgedAlarm = existing is not null && existing.IsAlarm && !existing.Acknowledged;
 
-        if (status.State != "alarm" && unacknowledgedAlarm)
+        if (status.State != AlarmStates.Alarm && unacknowledgedAlarm)
         {
             // Onaylanmamış alarm düzeldi: onay beklemek için listede kalır.
             existing!.ClearedUtc ??= DateTime.UtcNow;
@@ -181,7 +181,7 @@ public static class AlarmCenter
 
             return;
         }
-        if (status.State == "normal")
+        if (status.State == AlarmStates.Normal)
         {
             _items.Remove(key);
             if (notify)
@@ -191,7 +191,7 @@ public static class AlarmCenter
 
             return;
         }
-        if (status.State == "alarm" && existing is { IsAlarm: true, Acknowledged: false })
+        if (status.State == AlarmStates.Alarm && existing is { IsAlarm: true, Acknowledged: false })
         {
             // Alarm yeniden sürüyor: onaylanmamış mevcut kayıt yeniden etkin sayılır.
             existing.ClearedUtc = null;
@@ -208,7 +208,7 @@ public static class AlarmCenter
         {
             return;
         }
-        if (status.State == "alarm")
+        if (status.State == AlarmStates.Alarm)
         {
             Refresh(newAlarm: true);
             return;

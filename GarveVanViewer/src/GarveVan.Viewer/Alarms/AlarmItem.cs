@@ -17,13 +17,13 @@ public sealed class AlarmItem
 
     public string RegionName => Status.RegionName;
 
-    public bool IsAlarm => Status.State == "alarm";
+    public bool IsAlarm => Status.State == AlarmStates.Alarm;
 
     public string StateText => Status.State switch
     {
-        "alarm" => ClearedUtc.HasValue ? "ARIZA (DÜZELDİ)" : "ARIZA",
-        "unknown" => "İZLENEMİYOR",
-        "offline" => "BAĞLANTI YOK",
+        AlarmStates.Alarm => ClearedUtc.HasValue ? "ARIZA (DÜZELDİ)" : "ARIZA",
+        AlarmStates.Unknown => "İZLENEMİYOR",
+        AlarmStates.Offline => "BAĞLANTI YOK",
         _ => Status.State,
     };
 
@@ -34,7 +34,7 @@ public sealed class AlarmItem
             string text;
             switch (Status.State)
             {
-                case "alarm":
+                case AlarmStates.Alarm:
                     if (ClearedUtc is { } cleared)
                     {
                         text = $"{Status.SinceUtc.ToLocalTime():HH:mm:ss}'de başladı, {cleared.ToLocalTime():HH:mm:ss}'de düzeldi — onay bekliyor";
@@ -44,10 +44,10 @@ public sealed class AlarmItem
                         text = $"{Status.SinceUtc.ToLocalTime():HH:mm:ss}'den beri kırmızı";
                     }
                     break;
-                case "unknown":
+                case AlarmStates.Unknown:
                     text = "Lamba ekranda görünmüyor (başka sayfa açık ya da ekran kilitli olabilir)";
                     break;
-                case "offline":
+                case AlarmStates.Offline:
                     text = Status.HostId.Length != 0
                         ? "Santral bilgisayarı sunucuya bağlı değil"
                         : "İnternet bağlantısını kontrol edin; yeniden bağlanılmaya çalışılıyor";
