@@ -335,8 +335,8 @@ public partial class SessionView : UserControl
         e.Handled = true;
     }
 
-    private // son gönderilen normalize konum (titremeyi önlemek için)
-        ushort _lastMouseX = 65535, _lastMouseY = 65535;
+    // son gönderilen normalize konum (titremeyi önlemek için)
+    private ushort _lastMouseX = 65535, _lastMouseY = 65535;
     private readonly HashSet<ushort> _pressedKeys = [];
 
     private void RemoteArea_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e) => ReleasePressedKeys();
