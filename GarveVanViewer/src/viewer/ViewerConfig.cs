@@ -9,7 +9,7 @@ namespace Viewer;
 
 /// <summary>
 /// Görüntüleyicinin kalıcı ayarları: son kullanıcı adı ve isteğe bağlı hatırlanan parola.
-/// %AppData%\PotansiyelUzak\viewer.json
+/// %AppData%\GarveVan\viewer.json
 /// </summary>
 public sealed class ViewerConfig
 {
